@@ -5,17 +5,6 @@ using Core;
 
 namespace Core
 {
-    public enum EventPriority { Low, Normal, High, Critical }
-    
-    public struct GameEvent
-    {
-        public string Description;
-        public Vector3 Position;
-        public float Radius;
-        public EventPriority Priority;
-        public float Timestamp;
-    }
-
     public class GameEventManager : MonoBehaviour
     {
         public static GameEventManager Instance { get; private set; }

@@ -424,15 +424,15 @@ namespace Core
         }
 
         /// <summary>
-        /// History holds at most maxHistoryCount messages, oldest dropped first. Pruning does not
-        /// look at roles, so a tool result can remain while the assistant message that requested it
-        /// has been removed.
+        /// History holds at most maxHistoryCount messages, oldest dropped first. A tool result left
+        /// at the front without the assistant message that requested it is dropped too, so the
+        /// history never begins with a tool message.
         /// </summary>
         private void AddToHistory(Message msg)
         {
             conversationHistory.Add(msg);
             // Prune History
-            while (conversationHistory.Count > maxHistoryCount)
+            while (conversationHistory.Count > maxHistoryCount || (conversationHistory.Count > 0 && conversationHistory[0].Role == "tool"))
             {
                 conversationHistory.RemoveAt(0);
             }

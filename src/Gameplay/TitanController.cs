@@ -19,6 +19,7 @@ namespace Gameplay
         private Transform playerTransform;
         private Light playerLight;
         private Rigidbody rb;
+        private Vector3? lureTarget; // 诱饵位置 (到达后清除)
 
         [Header("Settings")]
         [SerializeField, Tooltip("感知半径 (开灯时)")] private float detectionRadius = 15f;
@@ -108,7 +109,12 @@ namespace Gameplay
                     }
                     else
                     {
-                        MoveTowards(playerTransform.position, stalkSpeed, true);
+                        // A lured Titan stalks toward the decoy until it reaches it, then back to Ace.
+                        MoveTowards(lureTarget ?? playerTransform.position, stalkSpeed, true);
+                        if (lureTarget.HasValue && new Vector3(lureTarget.Value.x - transform.position.x, 0f, lureTarget.Value.z - transform.position.z).magnitude < 1f)
+                        {
+                            lureTarget = null;
+                        }
                         
                         // Fixed 3 units, separate from stealthDetectionRadius and killDistance.
                         if (dist < 3f) 
@@ -235,12 +241,14 @@ namespace Gameplay
         }
 
         /// <summary>
-        /// Only returns early in Attack and otherwise logs; targetPos is not used.
+        /// Ignored in Attack; otherwise the Titan's stalking movement heads for targetPos instead of
+        /// Ace until it gets there.
         /// </summary>
         public void LureTo(Vector3 targetPos)
         {
             // Attack状态不可诱导
             if (currentState == State.Attack) return;
+            lureTarget = targetPos;
 
             Debug.Log($"[Titan] {name} 听到了声音，正在转向诱饵...");
         }
