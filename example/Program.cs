@@ -100,15 +100,13 @@ namespace Example
             public void Print()
             {
                 TextMeshProUGUI[] texts = Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None);
-                TextMeshProUGUI current = texts.FirstOrDefault(t => t.name == "Log");
-                if (current != null)
+                // The log is kept while the terminal is hidden, so text added just before is still printed.
+                if (log == null) (log, printed) = (texts.FirstOrDefault(t => t.name == "Log"), 0);
+                if (log != null)
                 {
-                    if (current != log || current.text.Length < printed) (log, printed) = (current, 0);
-                    if (current.text.Length > printed)
-                    {
-                        Console.Write(Regex.Replace(current.text.Substring(printed), "<[^>]*>", ""));
-                        printed = current.text.Length;
-                    }
+                    if (log.text.Length < printed) printed = 0;
+                    Console.Write(Regex.Replace(log.text.Substring(printed), "<[^>]*>", ""));
+                    printed = log.text.Length;
                 }
 
                 bool menu = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Any(b => b.name == "Start Button");

@@ -157,7 +157,7 @@ namespace Example
 
         private static void Interactable(GameObject go, string objectName, string description, float weight, params InteractableProperty[] properties) =>
             Add<InteractableObject>(go, ("objectName", objectName), ("description", description), ("weight", weight),
-                ("properties", new List<InteractableProperty>(properties)));
+                ("properties", new List<InteractableProperty>(properties)), ("onAnalyzed", new UnityEngine.Events.UnityEvent()));
 
         // Neutrally buoyant: it drifts to a stop instead of sinking.
         private static void Floating(GameObject go)

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using ChatServer;
+using Gameplay;
 using Example;
 using TMPro;
 using UI;
@@ -51,7 +52,19 @@ namespace Tests
 
         public static GameObject Find(string name) => Find<Transform>(name)?.gameObject;
 
-        public string Log => Find<TextMeshProUGUI>("Log")?.text ?? "";
+        public static AceAgent Ace => AceAgent.Instance;
+
+        /// <summary>Places Ace, at rest, as the scene could have placed it.</summary>
+        public static void Teleport(Vector3 position)
+        {
+            Ace.transform.position = position;
+            Ace.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
+        }
+
+        private TextMeshProUGUI log;
+
+        /// <summary>The terminal's text, also while the terminal is hidden.</summary>
+        public string Log => (log == null ? log = Find<TextMeshProUGUI>("Log") : log)?.text ?? "";
 
         public void Click(string button) => Find<Button>(button).onClick.Invoke();
 

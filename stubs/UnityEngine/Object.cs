@@ -76,6 +76,7 @@ namespace UnityEngine
             transform.gameObject = this;
             this.components.Add(transform);
             Engine.Register(this);
+            Engine.Register(transform);
             foreach (Type type in components)
             {
                 if (type != typeof(RectTransform)) AddComponent(type);
