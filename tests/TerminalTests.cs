@@ -59,12 +59,15 @@ namespace Tests
         }
 
         [Fact]
-        public void FailedRequestShowsSignalLostWithTheResponseBody()
+        public void FailedRequestOrStoppedServerShowsSignalLost()
         {
             using var game = new TrenchGame(s => s.ApiUrl = s.ApiUrl.Replace("chat/completions", "nothing")).Started();
             string reply = game.Say("hello");
             Assert.Contains("[ERROR]</b></color>: SIGNAL LOST: Error: HTTP/1.1 404", reply);
             Assert.Contains("No route for POST /v1/nothing", reply);
+
+            game.Server.Dispose();
+            Assert.Contains("[ERROR]</b></color>: SIGNAL LOST: Error: Cannot connect to destination host", game.Say("hello"));
         }
 
         [Fact]

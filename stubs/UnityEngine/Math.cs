@@ -330,8 +330,8 @@ namespace UnityEngine
         }
 
         public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
+        internal Vector3 min => center - extents;
+        internal Vector3 max => center + extents;
 
         internal bool Intersects(Bounds other, float margin)
         {

@@ -178,10 +178,10 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
+        private readonly Material sharedMaterial = new Material();
         private Material instance;
 
         public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get; set; } = new Material();
 
         /// <summary>This renderer's own copy of its shared material, made on first use.</summary>
         public Material material => instance ??= sharedMaterial.Copy();

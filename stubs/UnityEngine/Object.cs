@@ -148,8 +148,6 @@ namespace UnityEngine
             set => gameObject.name = value;
         }
 
-        public string tag => gameObject.tag;
-
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
@@ -213,17 +211,12 @@ namespace UnityEngine
             set => localRotationValue = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
 
-        public Vector3 lossyScale => parent == null ? localScaleValue : Vector3.Scale(parent.lossyScale, localScaleValue);
+        internal Vector3 lossyScale => parent == null ? localScaleValue : Vector3.Scale(parent.lossyScale, localScaleValue);
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value.x, value.y, value.z);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Transform root => parent == null ? this : parent.root;
 

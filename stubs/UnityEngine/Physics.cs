@@ -121,7 +121,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance { get; internal set; }
-        public Vector3 point { get; internal set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider.transform;
     }
@@ -179,7 +178,7 @@ namespace UnityEngine
                 if (RayHitsBox(origin, dir, b, out float distance) && distance <= nearest)
                 {
                     nearest = distance;
-                    hitInfo = new RaycastHit { distance = distance, point = origin + dir * distance, collider = c };
+                    hitInfo = new RaycastHit { distance = distance, collider = c };
                     found = true;
                 }
             }
