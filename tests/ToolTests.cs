@@ -160,6 +160,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SwimmingIntoAFloatingObjectPushesItOutOfTheWay()
+        {
+            using var game = new TrenchGame().Started();
+            game.Say("move_to sonar decoy stop_distance 0");
+            Vector3 decoy = Thing("sonar decoy").position;
+            game.Type("move_to oxygen tank");
+            Assert.True(game.Until(() => GameFlowManager.Instance.CurrentStage == GameStage.Mission1_Mimic, 10f));
+            Assert.True(Vector3.Distance(Thing("sonar decoy").position, decoy) > 0.1f);
+        }
+
+        [Fact]
         public void SwimmingIntoTheRockStopsInFrontOfItAndTimesOut()
         {
             using var game = new TrenchGame().Started();

@@ -1,6 +1,7 @@
 // Stand-in for the game engine's physics: rigid bodies integrated each frame, box and sphere
-// colliders as world-space boxes, queries, contact messages, and moving bodies stopped by solid
-// colliders. Queries do not hit trigger colliders (the project's "queries hit triggers" is off).
+// colliders as world-space boxes, queries, contact messages, and moving bodies that push free bodies
+// and stop at static and kinematic colliders. Queries do not hit trigger colliders (the project's
+// "queries hit triggers" is off).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -215,7 +216,10 @@ namespace UnityEngine
 
         private static bool Ignored(Collider a, Collider b) => ignored.Contains((a, b));
 
-        /// <summary>One physics step: bodies move, stopping at solid colliders, then new contacts are reported.</summary>
+        /// <summary>
+        /// One physics step: bodies move up to the first collider in the way; a free body there shares
+        /// their velocity along the move by mass, anything else stops the mover. Then new contacts are reported.
+        /// </summary>
         internal static void Simulate(float dt)
         {
             List<Collider> colliders = LiveColliders();
@@ -235,7 +239,11 @@ namespace UnityEngine
                     .ToList();
                 float allowed = Blocked(blockers, move, 1f) ? FreeFraction(blockers, move) : 1f;
                 body.transform.position += move * allowed;
-                if (allowed < 1f) body.linearVelocity = Vector3.zero;
+                if (allowed >= 1f) continue;
+                List<Rigidbody> met = blockers.Where(pair => pair.Item1.bounds.Intersects(pair.Item2.bounds, ContactMargin))
+                    .Select(pair => pair.Item2.attachedRigidbody).Distinct().ToList();
+                if (met.Any(other => other == null || other.isKinematic)) body.linearVelocity = Vector3.zero;
+                else foreach (Rigidbody other in met) Push(body, other, move.normalized);
             }
 
             var now = new HashSet<(Collider, Collider)>();
@@ -263,6 +271,16 @@ namespace UnityEngine
                 }
             }
             touching = now;
+        }
+
+        // The two bodies leave the contact at one speed along the move, shared by their masses.
+        private static void Push(Rigidbody mover, Rigidbody other, Vector3 direction)
+        {
+            float a = Vector3.Dot(mover.linearVelocity, direction), b = Vector3.Dot(other.linearVelocity, direction);
+            if (b >= a) return;
+            float shared = (mover.mass * a + other.mass * b) / (mover.mass + other.mass);
+            mover.linearVelocity += direction * (shared - a);
+            other.linearVelocity += direction * (shared - b);
         }
 
         private static Vector3 Velocity(Rigidbody body, Dictionary<Rigidbody, Vector3> stepVelocity) =>
