@@ -378,14 +378,8 @@ namespace UnityEngine
         public static implicit operator LayerMask(int value) => new LayerMask { value = value };
     }
 
-    /// <summary>Holds a position, rotation and scale; only the gizmo drawing reads it.</summary>
+    /// <summary>Only the gizmo drawing takes one, and gizmos are not drawn here.</summary>
     public struct Matrix4x4
     {
-        public Vector3 position;
-        public Quaternion rotation;
-        public Vector3 scale;
-
-        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) =>
-            new Matrix4x4 { position = position, rotation = rotation, scale = scale };
     }
 }

@@ -2,7 +2,6 @@
 // played here: lights, cameras, renderers and sounds keep the state the scripts set and read, and
 // missing art is a blank placeholder.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -146,19 +145,13 @@ namespace UnityEngine
         public static Material skybox { get; set; }
     }
 
-    /// <summary>A blank material: it holds the float properties set on it.</summary>
+    /// <summary>A blank material: it has no shader properties.</summary>
     public class Material : Object
     {
-        private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+        public bool HasProperty(string name) => false;
 
-        public bool HasProperty(string name) => floats.ContainsKey(name);
-        public void SetFloat(string name, float value) => floats[name] = value;
-
-        internal Material Copy()
+        public void SetFloat(string name, float value)
         {
-            var copy = new Material { name = name + " (Instance)" };
-            foreach (KeyValuePair<string, float> pair in floats) copy.floats[pair.Key] = pair.Value;
-            return copy;
         }
     }
 
@@ -178,13 +171,12 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private readonly Material sharedMaterial = new Material();
         private Material instance;
 
         public bool enabled { get; set; } = true;
 
-        /// <summary>This renderer's own copy of its shared material, made on first use.</summary>
-        public Material material => instance ??= sharedMaterial.Copy();
+        /// <summary>This renderer's own material, made on first use.</summary>
+        public Material material => instance ??= new Material();
     }
 
     public class SpriteRenderer : Renderer

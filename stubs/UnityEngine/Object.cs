@@ -220,7 +220,7 @@ namespace UnityEngine
 
         public Transform root => parent == null ? this : parent.root;
 
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 localToWorldMatrix => default;
 
         public Vector3 TransformPoint(Vector3 point)
         {

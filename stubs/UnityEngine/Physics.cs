@@ -233,15 +233,15 @@ namespace UnityEngine
                 if (move == Vector3.zero) continue;
 
                 List<Collider> own = colliders.Where(c => !c.isTrigger && c.attachedRigidbody == body).ToList();
-                List<(Collider, Collider)> blockers = own
+                List<(Collider mine, Collider other)> blockers = own
                     .SelectMany(mine => colliders.Where(other => !other.isTrigger && other.attachedRigidbody != body && !Ignored(mine, other)).Select(other => (mine, other)))
                     .Where(pair => !pair.mine.bounds.Intersects(pair.other.bounds, 0f))
                     .ToList();
                 float allowed = Blocked(blockers, move, 1f) ? FreeFraction(blockers, move) : 1f;
                 body.transform.position += move * allowed;
                 if (allowed >= 1f) continue;
-                List<Rigidbody> met = blockers.Where(pair => pair.Item1.bounds.Intersects(pair.Item2.bounds, ContactMargin))
-                    .Select(pair => pair.Item2.attachedRigidbody).Distinct().ToList();
+                List<Rigidbody> met = blockers.Where(pair => pair.mine.bounds.Intersects(pair.other.bounds, ContactMargin))
+                    .Select(pair => pair.other.attachedRigidbody).Distinct().ToList();
                 if (met.Any(other => other == null || other.isKinematic)) body.linearVelocity = Vector3.zero;
                 else foreach (Rigidbody other in met) Push(body, other, move.normalized);
             }
