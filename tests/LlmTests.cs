@@ -124,5 +124,19 @@ namespace Tests
                 Assert.DoesNotContain("SIGNAL LOST", reply);
             }
         }
+
+        [Fact]
+        public void OrderTypedWhileAMoveWaitsLeavesLaterOrdersWorking()
+        {
+            using var game = new TrenchGame().Started();
+            // The Mission1 zone stops Ace, so the move's report waits out its 40 s.
+            game.Type("move forward 14");
+            Assert.True(game.Until(() => game.Log.Contains("高威胁生物信号")));
+            Assert.DoesNotContain("SIGNAL LOST", game.Say("analyze sonar decoy"));
+            Assert.True(game.Until(() => game.Log.Contains("(Action Timed Out)"), 60f));
+
+            Assert.Contains("Copy, Commander: \"hello\"", game.Say("hello"));
+            Assert.Contains("Flashlight set to ON", game.Say("set_light on"));
+        }
     }
 }

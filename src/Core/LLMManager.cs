@@ -431,6 +431,11 @@ namespace Core
         private void AddToHistory(Message msg)
         {
             conversationHistory.Add(msg);
+            PruneHistory();
+        }
+
+        private void PruneHistory()
+        {
             // Prune History
             while (conversationHistory.Count > maxHistoryCount || (conversationHistory.Count > 0 && conversationHistory[0].Role == "tool"))
             {
@@ -774,10 +779,16 @@ namespace Core
                 });
             }
             
-            // Add ALL tool responses to history and conversation
-            foreach (var output in outputs)
+            // Add ALL tool responses to history and conversation. In the history they go right
+            // after the assistant message that requested them (after any results already there),
+            // since an order typed meanwhile may have added newer messages; if pruning has already
+            // dropped that message, its results are dropped too.
+            int requestIndex = conversationHistory.FindIndex(m => m.ToolCalls == toolCalls);
+            if (requestIndex >= 0)
             {
-                AddToHistory(output);
+                while (requestIndex + 1 < conversationHistory.Count && conversationHistory[requestIndex + 1].Role == "tool") requestIndex++;
+                conversationHistory.InsertRange(requestIndex + 1, outputs);
+                PruneHistory();
             }
             messages.AddRange(outputs);
             
