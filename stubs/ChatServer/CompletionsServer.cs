@@ -77,6 +77,8 @@ namespace ChatServer
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = body.Length;
+            // Each answer closes its connection, so no client keeps one the listener drops when idle.
+            context.Response.KeepAlive = false;
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
         }
