@@ -33,6 +33,13 @@ namespace Tests
             Assert.True(TrenchGame.Find<NavMeshAgent>().enabled);
             Assert.Contains("Moved forward by 3 meters.", game.Say("move forward 3"));
             Assert.Equal(new Vector3(0, 1, 3), TrenchGame.Ace.transform.position);
+
+            int first = 0, second = 0;
+            TrenchGame.Ace.MoveTo(new Vector3(0, 1, 6), () => first++);
+            game.Seconds(0.2f);
+            TrenchGame.Ace.MoveTo(new Vector3(0, 1, 4), () => second++);
+            game.Seconds(3f);
+            Assert.Equal((0, 1), (first, second));
         }
 
         [Fact]
@@ -89,6 +96,21 @@ namespace Tests
             TrenchGame.Ace.Grab(decoy);
             Assert.Equal("oxygen tank", TrenchGame.Ace.GetStructuredState().held_object);
             Assert.Null(decoy.transform.parent);
+        }
+
+        [Fact]
+        public void WhatIsGrabbedDuringAnApproachStaysTheOnlyThingInTheHand()
+        {
+            using var game = new TrenchGame().Started();
+            var decoy = TrenchGame.Find<InteractableObject>("sonar decoy");
+            var tank = TrenchGame.Find<InteractableObject>("oxygen tank");
+            TrenchGame.Ace.Grab(decoy);
+            tank.transform.position = new Vector3(1, 1, 0);
+            TrenchGame.Ace.Grab(tank);
+            game.Seconds(10f);
+            Assert.Equal("oxygen tank", TrenchGame.Ace.GetStructuredState().held_object);
+            Assert.Null(decoy.transform.parent);
+            Assert.Contains("Failed to grab sonar decoy", game.Say("grab sonar decoy"));
         }
 
         [Fact]

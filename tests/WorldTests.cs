@@ -79,6 +79,14 @@ namespace Tests
         }
 
         [Fact]
+        public void LightReachesATitanThatHasAColliderOfItsOwn()
+        {
+            using var game = new TrenchGame(inspector: () => TrenchGame.Find<TitanController>().gameObject.AddComponent<BoxCollider>().size = new Vector3(3, 3, 3)).Started();
+            game.Say("set_light on");
+            Assert.True(game.Until(() => Shown("true form"), 1f));
+        }
+
+        [Fact]
         public void TitanWakesInTheDarkRisesAndStalksUnrevealedUntilUnmasked()
         {
             using var game = new TrenchGame().Started();
@@ -205,6 +213,16 @@ namespace Tests
             // Targets lie within the 15 m radius; turning slowly, it may swing a little past one.
             Assert.InRange(farthest, 5f, 20f);
             Assert.True(longestStill >= 1.9f);
+        }
+
+        [Fact]
+        public void WhaleReachesATargetBesideItInsteadOfCirclingIt()
+        {
+            using var game = new TrenchGame(inspector: () => Serialized.Set(TrenchGame.Find<WhaleMovement>(), "returnToCenterChance", 1f));
+            Transform whale = TrenchGame.Find<WhaleMovement>().transform;
+            Vector3 center = whale.position;
+            whale.position = center + new Vector3(3, 0, 0);
+            Assert.True(game.Until(() => Vector3.Distance(whale.position, center) <= 1f, 20f));
         }
 
         [Fact]

@@ -840,8 +840,7 @@ namespace Core
             var target = AceAgent.Instance.FindObjectByName(targetName);
             if (target != null)
             {
-                AceAgent.Instance.Grab(target);
-                return true;
+                return AceAgent.Instance.Grab(target);
             }
             return false;
         }

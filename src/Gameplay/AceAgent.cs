@@ -26,6 +26,7 @@ namespace Gameplay
         [Header("State")]
         [SerializeField] private InteractableObject heldObject;
         [SerializeField] private bool isBusy = false;
+        private Coroutine moveCoroutine;
 
         public static AceAgent Instance { get; private set; }
 
@@ -106,7 +107,7 @@ namespace Gameplay
 
         /// <summary>
         /// Clears isBusy, halts whichever mover is active, and resets the thinking face and idle
-        /// animation. Coroutines are only stopped in NavMesh mode, so a pending MoveRoutine
+        /// animation. The move coroutine is only stopped in NavMesh mode, so a pending MoveRoutine
         /// callback there never fires.
         /// </summary>
         public void Stop()
@@ -122,7 +123,8 @@ namespace Gameplay
             {
                 agent.ResetPath();
                 agent.isStopped = true;
-                StopAllCoroutines();
+                // Only the move stops; a pending collision restore after a throw still runs.
+                if (moveCoroutine != null) StopCoroutine(moveCoroutine);
             }
             SetThinkingState(false);
             if (actor != null)
@@ -154,7 +156,9 @@ namespace Gameplay
             }
             else
             {
-                StartCoroutine(MoveRoutine(targetPosition, onComplete));
+                // A new move replaces the old one without invoking its onComplete, as SwimTo does.
+                if (moveCoroutine != null) StopCoroutine(moveCoroutine);
+                moveCoroutine = StartCoroutine(MoveRoutine(targetPosition, onComplete));
             }
         }
         /// <summary>
@@ -313,17 +317,21 @@ namespace Gameplay
             return target.GetScanData();
         }
 
-        public void Grab(InteractableObject target)
+        /// <summary>
+        /// False when already holding something or when an object in reach refuses; true when it
+        /// is grabbed or the approach to it starts.
+        /// </summary>
+        public bool Grab(InteractableObject target)
         {
             if (heldObject != null)
             {
                 Debug.LogWarning("[AceAgent] Already holding an object!");
-                return;
+                return false;
             }
 
             if (target == null)
             {
-                return;
+                return false;
             }
 
             // 确定严格抓取距离
@@ -345,10 +353,11 @@ namespace Gameplay
 
                 Vector3 targetPos = target.transform.position + dirToSelf * (maxRange * 0.8f);
 
-                // The callback runs after movement. If the object was grabbed or destroyed
-                // meanwhile, this closure still refers to it.
+                // The callback runs after movement. If the object was destroyed or something was
+                // grabbed meanwhile, nothing is grabbed.
                 MoveTo(targetPos, () =>
                 {
+                    if (target == null || heldObject != null) return;
                     // 移动完成后的二次距离校验
                     float postMoveDist = Vector3.Distance(transform.position, target.transform.position);
                     if (postMoveDist <= maxRange + 0.8f)
@@ -360,13 +369,13 @@ namespace Gameplay
                         Debug.LogWarning($"[AceAgent] Failed to reach target for grab. Dist: {postMoveDist:F2}");
                     }
                 });
-                return;
+                return true;
             }
 
-            PerformGrab(target);
+            return PerformGrab(target);
         }
 
-        private void PerformGrab(InteractableObject target)
+        private bool PerformGrab(InteractableObject target)
         {
             if (target.TryGrab())
             {
@@ -380,10 +389,12 @@ namespace Gameplay
                 target.transform.localRotation = Quaternion.identity;
 
                 Debug.Log($"[AceAgent] Grabbed {target.name}");
+                return true;
             }
             else
             {
                 Debug.LogWarning($"[AceAgent] Grab failed: {target.name} refused grab (TryGrab returned false).");
+                return false;
             }
         }
 

@@ -13,6 +13,7 @@ namespace Gameplay
         [SerializeField] private GameObject explosionEffect;
         
         private float creationTime;
+        private bool exploded;
         /// <summary>
         /// Collisions and triggers within one second of Start are ignored, so spawning against
         /// geometry does not detonate the tank.
@@ -27,6 +28,9 @@ namespace Gameplay
         [ContextMenu("Explode")]
         public void Explode()
         {
+            // Destroy is deferred, so further contacts in the same step must not explode it again.
+            if (exploded) return;
+            exploded = true;
             Debug.Log($"[OxygenTank] {name} EXPLODED!");
 
             if (explosionEffect != null)

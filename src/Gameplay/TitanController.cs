@@ -230,9 +230,10 @@ namespace Gameplay
             // roughly a 37 degree half-cone, and a lower value widens it.
             if (Vector3.Dot(playerTransform.forward, dirToTitan) > lightSensitivityThreshold)
             {
-                 // Any collider on the line blocks sight, including the Titan's own or the craft's
-                 // if they lie on the segment.
-                 if (!Physics.Linecast(playerTransform.position, transform.position))
+                 // Any other collider on the line blocks sight; the Titan's own (or a child's) is
+                 // where the line ends, so hitting it means the light reaches the Titan.
+                 RaycastHit hit;
+                 if (!Physics.Linecast(playerTransform.position, transform.position, out hit) || hit.transform.IsChildOf(transform))
                  {
                      return true;
                  }

@@ -114,6 +114,11 @@ namespace UI
                     AppendLog("ERROR", "SIGNAL LOST: " + error);
                 });
             }
+            else
+            {
+                if (aceActor != null) aceActor.StopThinkingIdle();
+                AppendLog("ERROR", "LLM MANAGER NOT FOUND.");
+            }
         }
 
         /// <summary>
@@ -194,6 +199,11 @@ namespace UI
                             if (aceActor != null) aceActor.StopThinkingIdle();
                             AppendLog("ERROR", "SIGNAL LOST: " + error);
                         });
+                    }
+                    else
+                    {
+                        if (aceActor != null) aceActor.StopThinkingIdle();
+                        AppendLog("ERROR", "LLM MANAGER NOT FOUND.");
                     }
                 }
             }

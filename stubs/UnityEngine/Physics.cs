@@ -186,8 +186,8 @@ namespace UnityEngine
             return found;
         }
 
-        public static bool Linecast(Vector3 start, Vector3 end) =>
-            Raycast(start, end - start, out _, Vector3.Distance(start, end));
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) =>
+            Raycast(start, end - start, out hitInfo, Vector3.Distance(start, end));
 
         private static bool RayHitsBox(Vector3 origin, Vector3 dir, Bounds box, out float distance)
         {

@@ -81,7 +81,9 @@ namespace Mask.Gameplay
             }
 
             // 向前移动
-            transform.Translate(Vector3.forward * moveSpeed * Time.deltaTime);
+            // Speed scales with how squarely the whale faces the target (none while it faces
+            // away), so its turning circle shrinks near the target instead of orbiting it.
+            transform.Translate(Vector3.forward * moveSpeed * Mathf.Max(0f, Vector3.Dot(transform.forward, direction.normalized)) * Time.deltaTime);
             
             // 强制锁定 Y 轴位置 (防止意外下沉或上飘)
             Vector3 lockedPos = transform.position;
