@@ -1,6 +1,4 @@
 using UnityEngine;
-using Core;
-using Gameplay;
 
 namespace Core
 {
