@@ -411,10 +411,7 @@ namespace Core
             // 2. Build Context
             // Create a temporary list for the API call, starting with "System" + Visuals
             var apiMessages = new List<Message>();
-            
-            string systemContent = BuildSystemMessageContent();
-            
-            apiMessages.Add(new Message { Role = "system", Content = systemContent });
+            apiMessages.Add(new Message { Role = "system", Content = BuildSystemMessageContent() });
 
             // Add conversation history
             apiMessages.AddRange(conversationHistory);
@@ -532,8 +529,7 @@ namespace Core
                             }
                             else
                             {
-                                var processed = ProcessThought(msg.Content);
-                                onSuccess?.Invoke(processed);
+                                onSuccess?.Invoke(ProcessThought(msg.Content));
                             }
                         }
                         else

@@ -43,8 +43,7 @@ namespace Gameplay
             cachedPerceptionList.Clear();
 
             // 1. Gather all raw candidates within physical range
-            float rScan = defaultScanRadius;
-            Collider[] hits = Physics.OverlapSphere(transform.position, rScan, perceptionLayer);
+            Collider[] hits = Physics.OverlapSphere(transform.position, defaultScanRadius, perceptionLayer);
 
             foreach (var hitCollider in hits)
             {

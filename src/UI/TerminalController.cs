@@ -136,9 +136,7 @@ namespace UI
 
             // The message is inserted as is, so any rich-text tags in player input or in the reply
             // are interpreted by TextMeshPro.
-            string formattedMsg = $"<color=#{colorHex}><b>[{sender}]</b></color>: {message}\n\n";
-            
-            logText.text += formattedMsg;
+            logText.text += $"<color=#{colorHex}><b>[{sender}]</b></color>: {message}\n\n";
 
             // 触发自动滚动 (协程确保UI更新后滚动)
             StartCoroutine(AutoScroll());
