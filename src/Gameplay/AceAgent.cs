@@ -437,14 +437,14 @@ namespace Gameplay
             heldObject = null;
         }
 
-        private IEnumerator RestoreCollisionRoutine(Collider c1, Collider c2, float delay)
+        private IEnumerator RestoreCollisionRoutine(Collider agentCollider, Collider objCollider, float delay)
         {
             yield return new WaitForSeconds(delay);
             // Either collider may be destroyed during the delay, so both are checked before
             // collision is restored.
-            if (c1 != null && c2 != null)
+            if (agentCollider != null && objCollider != null)
             {
-                Physics.IgnoreCollision(c1, c2, false);
+                Physics.IgnoreCollision(agentCollider, objCollider, false);
             }
         }
 

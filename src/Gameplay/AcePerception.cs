@@ -123,9 +123,9 @@ namespace Gameplay
 
         private string GetDirectionDescription(Vector3 targetPos)
         {
-            Vector3 dirToTar = (targetPos - transform.position).normalized;
+            Vector3 dirToTarget = (targetPos - transform.position).normalized;
             Vector3 horizontalForward = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
-            Vector3 horizontalTarget = Vector3.ProjectOnPlane(dirToTar, Vector3.up).normalized;
+            Vector3 horizontalTarget = Vector3.ProjectOnPlane(dirToTarget, Vector3.up).normalized;
 
             // Directions are compared only on the horizontal plane. If either vector is nearly
             // vertical, only Above or Below is reported.

@@ -38,12 +38,12 @@ namespace Gameplay
                 }
             }
 
-            // Despite the name, this only ends the active state and stops the effect; the object
-            // stays and can be activated again.
-            StartCoroutine(SelfDestructRoutine());
+            // Ends the active state and stops the effect; the object stays and can be activated
+            // again.
+            StartCoroutine(DeactivateRoutine());
         }
 
-        private System.Collections.IEnumerator SelfDestructRoutine()
+        private System.Collections.IEnumerator DeactivateRoutine()
         {
             yield return new WaitForSeconds(activeDuration);
             Debug.Log($"[Decoy] {name} battery depleted.");
