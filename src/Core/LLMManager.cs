@@ -639,7 +639,7 @@ namespace Core
                         // Check if we have vector inputs
                         if (x != 0 || y != 0 || z != 0)
                         {
-                            // New Vector Logic
+                            // Vector Logic
                             isAsync = true;
                             Vector3 moveVector = new Vector3(x, y, z);
                             

@@ -145,7 +145,7 @@ namespace Gameplay
                 agent.isStopped = false;
             }
 
-            // 核心迁移：如果是物理模式，调用游泳驱动方法
+            // 如果是物理模式，调用游泳驱动方法
             if (usePhysicsMovement && swimmer != null)
             {
                 swimmer.SwimTo(targetPosition, () =>

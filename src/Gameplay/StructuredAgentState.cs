@@ -11,7 +11,7 @@ namespace Gameplay
         // 位置 [x, y, z]
         public float[] pos;
         
-        // 旋转 [w, x, y, z] (四元数)
+        // 旋转 [x, y, z] (欧拉角)
         public float[] rot;
         
         // 速度 [vx, vy, vz]
